@@ -12,7 +12,7 @@ namespace EvneVel.Client
 {    
     class Util
     {
-        static string ffmpegFile = "C:\\Program Files\\Milestone\\XProtect Smart Client\\MIPPlugins\\EvneVel\\ffmpeg\\bin\\ffmpeg.exe";
+        internal static string ffmpegFile = "C:\\Program Files\\Milestone\\XProtect Smart Client\\MIPPlugins\\EvneVel\\ffmpeg\\bin\\ffmpeg.exe";
 
         //https://ffmpeg.org/ffmpeg.html
         // https://ffmpeg.org/ffmpeg-filters.html
