@@ -151,7 +151,7 @@ namespace EvneVel.Client
         private void btnPrevious_Click(object sender, RoutedEventArgs e)
         {
             _rowIndex--;
-            if (_rowIndex > 0)
+            if (_rowIndex >= 0)
             {
                 LoadImage();
                 if (_isMousePressed)
@@ -357,7 +357,7 @@ namespace EvneVel.Client
             else
             {
                 _rowIndex--;
-                if (_rowIndex > 0)
+                if (_rowIndex >= 0)
                 {
                     LoadImage();
                     if (_isMousePressed)
