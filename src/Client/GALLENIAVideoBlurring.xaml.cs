@@ -609,6 +609,7 @@ namespace EvneVel.Client
             
             _rowIndex = 0;
             ImagePositionSlider.Value = 0;
+            LoadImage();
         }
 
         private void Slider_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
