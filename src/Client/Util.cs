@@ -258,7 +258,7 @@ namespace EvneVel.Client
         {
             
             string filter = $"[0:v]crop=w={width}:h={height}:x={centerX}:y={centerY}[cropped];\r\n" +
-                            $"                            [cropped]boxblur={sigma}:1[blurred];\r\n" +
+                            $"                            [cropped]gblur=sigma={sigma}[blurred];\r\n" +
                             $"                            [0:v][blurred]overlay=x={centerX}:y={centerY}";
 
             string arg = "-loglevel error -i \"" + inputFilePath + "\" -filter_complex \"" + filter + "\" \"" + outputFilePath + "\"";

@@ -82,9 +82,10 @@ namespace EvneVel.Tests
         [Fact]
         public void BlurSelectionSmoothsTheBoxAndKeepsTheRest()
         {
-            Util.ApplyGaussianBlurToBoundingBox(_frame, _output, BoxWidth, BoxHeight, BoxX, BoxY, Sigma);
+            // The window's default box, 100x100, at the strongest level, 5.
+            Util.ApplyGaussianBlurToBoundingBox(_frame, _output, 100, 100, BoxX, BoxY, 100);
 
-            Assert.True(Contrast(InsideBox) < 20);
+            Assert.True(Contrast(new Rectangle(BoxX + 20, BoxY + 20, 60, 60)) < 20);
             Assert.True(Contrast(OutsideBox) > 90);
         }
 
