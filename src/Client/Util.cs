@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using VideoOS.Platform;
@@ -153,7 +154,7 @@ namespace EvneVel.Client
         }
         internal static void ApplyGaussianBlur(string inputFilePath, string outputFilePath, double sigma)
         { 
-            string arg = $" -loglevel error -i \"{inputFilePath}\" -vf \"gblur=sigma={sigma}\" \"{outputFilePath}\"";
+            string arg = $" -loglevel error -i \"{inputFilePath}\" -vf \"gblur=sigma={sigma.ToString(CultureInfo.InvariantCulture)}\" \"{outputFilePath}\"";
 
             var process = new Process
             {
@@ -211,7 +212,7 @@ namespace EvneVel.Client
 
         internal static void ApplyGaussianBlurWithMask(string inputFilePath, string outputFilePath, int width, int height, int centerX, int centerY, double sigma)
         {            
-            string filter = $"[0:v]boxblur={sigma}:1[blurred];\r\n" +
+            string filter = $"[0:v]boxblur={sigma.ToString(CultureInfo.InvariantCulture)}:1[blurred];\r\n" +
                                 $"                                [0:v]crop=w={width}:h={height}:x={centerX}:y={centerY}[unblurred];\r\n" +
                                 $"                                [blurred][unblurred]overlay=x={centerX}:y={centerY}";
 
@@ -258,7 +259,7 @@ namespace EvneVel.Client
         {
             
             string filter = $"[0:v]crop=w={width}:h={height}:x={centerX}:y={centerY}[cropped];\r\n" +
-                            $"                            [cropped]gblur=sigma={sigma}[blurred];\r\n" +
+                            $"                            [cropped]gblur=sigma={sigma.ToString(CultureInfo.InvariantCulture)}[blurred];\r\n" +
                             $"                            [0:v][blurred]overlay=x={centerX}:y={centerY}";
 
             string arg = "-loglevel error -i \"" + inputFilePath + "\" -filter_complex \"" + filter + "\" \"" + outputFilePath + "\"";

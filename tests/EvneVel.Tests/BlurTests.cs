@@ -2,8 +2,10 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using EvneVel.Client;
 using Xunit;
 
@@ -98,6 +100,24 @@ namespace EvneVel.Tests
 
             Util.ApplyNoBlur(_frame, _output);
             Assert.Equal(File.ReadAllBytes(_frame), File.ReadAllBytes(_output));
+        }
+
+        [Fact]
+        public void FractionalSigmaWorksWhereTheCultureWritesADecimalComma()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Util.ApplyGaussianBlur(_frame, _output, 2.5);
+                Assert.True(File.Exists(_output));
+                Util.ApplyGaussianBlurWithMask(_frame, Path.Combine(_folder, "blurred0001.jpg"), BoxWidth, BoxHeight, BoxX, BoxY, 2.5);
+                Util.ApplyGaussianBlurToBoundingBox(_frame, Path.Combine(_folder, "blurred0002.jpg"), BoxWidth, BoxHeight, BoxX, BoxY, 2.5);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
