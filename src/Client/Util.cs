@@ -173,8 +173,9 @@ namespace EvneVel.Client
             {
                 process.Start();
 
+                var errorReading = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorReading.Result;
 
                 process.WaitForExit();
 
@@ -235,8 +236,9 @@ namespace EvneVel.Client
             {
                 process.Start();
 
+                var errorReading = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorReading.Result;
 
                 process.WaitForExit();
 
@@ -282,8 +284,9 @@ namespace EvneVel.Client
             {
                 process.Start();
 
+                var errorReading = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorReading.Result;
 
                 process.WaitForExit();
 
@@ -323,8 +326,9 @@ namespace EvneVel.Client
             {
                 process.Start();
 
+                var errorReading = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorReading.Result;
 
                 process.WaitForExit();
 
