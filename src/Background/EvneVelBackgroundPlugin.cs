@@ -17,6 +17,7 @@ namespace EvneVel.Background
     {
         private Thread _thread;
         private bool _stop = false;
+        private bool _closed = false;
         private ExportTask _currentTask;
         static List<ExportTask> _exportTasks = new List<ExportTask>();
         internal static EvneVelSidePanelWpfUserControl UserControl { get; set; }
@@ -51,6 +52,7 @@ namespace EvneVel.Background
         {
             // Prepare and start the background thread
             _stop = false;
+            _closed = false;
             _thread = new Thread(Run);
             _thread.Name = "EvneVel Background Thread";
             _thread.Start();
@@ -101,6 +103,7 @@ namespace EvneVel.Background
         /// </summary>
         public override void Close()
         {
+            _closed = true;
             _stop = true;
         }
 
@@ -216,6 +219,10 @@ namespace EvneVel.Background
                         while (nextDate < _currentTask.End)
                         {
                             jpgData = jpSource.GetNext() as JPEGData;
+                            if (jpgData == null)
+                            {
+                                break;
+                            }
 
                             fileName = getExportFileName(_currentTask.Item.Name, jpgData.DateTime.ToLocalTime().ToString("yyyyMMddHHmmssfff") + ".jpg");
 
@@ -261,7 +268,7 @@ namespace EvneVel.Background
                             galleniaVideoBlurring.Show();
                         });
                     }
-                    _stop = false;
+                    _stop = _closed; // the disk-space stop ends this task only; Close ends the thread
                 }
                 Thread.Sleep(2000);
             }
