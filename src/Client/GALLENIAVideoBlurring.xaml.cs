@@ -138,13 +138,15 @@ namespace EvneVel.Client
                 double totalTimeSpan = (endDT - startDT).TotalSeconds;
 
                 // Number of images divided by the total time span gives an indication of the FPS
-                _FPS = Math.Round(totalTimeSpan > 0 ? table.Rows.Count / totalTimeSpan : table.Rows.Count);
+                // at least one frame a second, so that playback and the video have a rate
+                _FPS = Math.Max(1, Math.Round(totalTimeSpan > 0 ? table.Rows.Count / totalTimeSpan : table.Rows.Count));
 
                 ImagePositionSlider.Maximum = table.Rows.Count - 1;
             }
             else
             {
-                // With a single row there is no time span to measure
+                // With a single row there is no time span to measure: one frame a second
+                _FPS = 1;
             }
         }
 
@@ -291,7 +293,7 @@ namespace EvneVel.Client
                     MouseRectangle.Width += 2;
                     MouseRectangle.Height += 2;
                 }
-                else if (e.Delta < 0)
+                else if (e.Delta < 0 && MouseRectangle.Width > 2 && MouseRectangle.Height > 2)
                 {
                     MouseRectangle.Width -= 2;
                     MouseRectangle.Height -= 2;
@@ -428,9 +430,10 @@ namespace EvneVel.Client
             _cancellationTokenSource = new CancellationTokenSource();
             cbBlurWhat.IsEnabled = false;
             var videoPathAndName = string.Empty;
+            ShowProcessing showProcessing = null;
             try
             {
-                ShowProcessing showProcessing = new ShowProcessing { Owner = this };
+                showProcessing = new ShowProcessing { Owner = this };
                 showProcessing.Show();
                 btnCreateBlur.IsEnabled = false;
 
@@ -513,9 +516,11 @@ namespace EvneVel.Client
                     showLinkToVideo.Show();
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                showProcessing?.Close();
+                btnCreateBlur.IsEnabled = true;
+                MessageBox.Show($"Failed to create the blurred video: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
