@@ -130,7 +130,7 @@ namespace EvneVel.Client
             if (selectedItemId != null)
             {
                 _selectedItem = VideoOS.Platform.Configuration.Instance.GetItem(selectedItemId);
-                EnvironmentManager.Instance.Log(false, "EvneVel", "SelectedItem = " + _selectedItem.Name);
+                EnvironmentManager.Instance.Log(false, "EvneVel", "SelectedItem = " + _selectedItem?.Name);
             }
             if (_selectedItem != null)
             {
@@ -193,6 +193,10 @@ namespace EvneVel.Client
                             if (lblFromData.Content.ToString() != "" && lblToData.Content.ToString() != "")
                             {
                                 btnStart.IsEnabled = true;
+                            }
+                            else
+                            {
+                                btnStart.IsEnabled = false;
                             }
                         }
                     }
