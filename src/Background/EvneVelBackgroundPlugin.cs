@@ -127,11 +127,9 @@ namespace EvneVel.Background
             while (_stop == false)
             {
                 _currentTask = null;
-                string queueElements = "";
                 //Check if we have new tasks in the queue
                 lock (_exportTasks)
                 {
-                    queueElements = "Queue: " + _exportTasks.Count;
                     if (_exportTasks.Count > 0)
                     {
                         _currentTask = _exportTasks[0];
@@ -295,7 +293,6 @@ namespace EvneVel.Background
                     MemoryStream imageStream = new MemoryStream(image, 0, image.Length);
 
                     System.Drawing.Image newimage = System.Drawing.Image.FromStream(imageStream);
-                    MemoryStream stream = new MemoryStream();
                     newimage.Save(savePath + "\\" + fileName);
                 }
                 else
@@ -308,21 +305,10 @@ namespace EvneVel.Background
                     System.Drawing.Image bitImage = System.Drawing.Image.FromStream(imageStream);
                     System.Drawing.Graphics gfx = System.Drawing.Graphics.FromImage(bitImage);
 
-                    double fontSize = 25;
                     float sizeRatio = 0.04f;
                     float adjustableFontSize = Math.Min(bitImage.Width, bitImage.Height) * sizeRatio;
 
-                    if (bitImage.Height > 1080)
-                    {
-                        fontSize = (bitImage.Height / 43);
-                    }
-
                     System.Drawing.Color fontColor = System.Drawing.Color.White;
-
-                    System.Drawing.StringFormat format = new System.Drawing.StringFormat();
-
-                    format.Alignment = System.Drawing.StringAlignment.Center;
-                    format.LineAlignment = System.Drawing.StringAlignment.Center;
 
                     gfx.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 

@@ -465,9 +465,6 @@ namespace EvneVel.Client
                                 int boxY = (int)Math.Round(originalY * heightRatio - boxheight / 2);
                                 int boxX = (int)Math.Round(originalX * widthRatio - boxWidth / 2);
 
-                                int imageWidth = (int)uploadedFile["ImageWidth"];
-                                int imageHeight = (int)uploadedFile["ImageHeight"];
-
                                 if (blurBackground)
                                 {
                                     Util.ApplyGaussianBlurWithMask(ExportResult.ImagesPath + @"\" + uploadedFile["FileName"]?.ToString(), _blurredImagesFolderPath + filenames, boxWidth, boxheight, boxX, boxY, _blurSigma);
@@ -543,19 +540,10 @@ namespace EvneVel.Client
                     System.Drawing.Image image = System.Drawing.Image.FromStream(ms);
 
                     System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(image);
-                    double font = 25;
                     float factor = 0.04f;
                     float dynamic = Math.Min(image.Width, image.Height) * factor;
-                    if (image.Height > 1080)
-                    {
-                        font = image.Height / 43;
-                    }
 
                     System.Drawing.Color watermarkColor = System.Drawing.Color.White;
-
-                    var sf = new System.Drawing.StringFormat();
-                    sf.Alignment = System.Drawing.StringAlignment.Center;
-                    sf.LineAlignment = System.Drawing.StringAlignment.Center;
 
                     graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
@@ -578,9 +566,8 @@ namespace EvneVel.Client
                     image.Save(fileName);
                 }
             }
-            catch (Exception ex)
+            catch
             {
-                var err = ex.Message;
             }
         }
 
