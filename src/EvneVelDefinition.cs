@@ -37,7 +37,7 @@ namespace EvneVel
         internal static System.Guid EvneVelSettingsPanel = new Guid("4b587dcd-10cc-4d87-9d51-b6160add7c9f");
         internal static System.Guid EvneVelBackgroundPlugin = new Guid("1b02c75a-81bd-4091-972f-93027e83610c");
 
-        private UserControl _treeNodeInofUserControl;
+        private UserControl _treeNodeInfoUserControl;
         internal static string LicenseChanged = "EvneVel.LicenseChanged";
 
 

@@ -281,15 +281,15 @@ namespace EvneVel.Background
             return exportFileName;
         }
 
-        private static void SaveImage(JPEGData JpData, string savePath, string fileName, bool isLicensed)
+        private static void SaveImage(JPEGData jpgData, string savePath, string fileName, bool isLicensed)
         {
             try
             {
                 if (isLicensed)
                 {
-                    int iLength = JpData.Bytes.GetLength(0);
+                    int iLength = jpgData.Bytes.GetLength(0);
                     byte[] image = new byte[iLength];
-                    System.Array.Copy(JpData.Bytes, 0, image, 0, iLength);
+                    System.Array.Copy(jpgData.Bytes, 0, image, 0, iLength);
                     MemoryStream imageStream = new MemoryStream(image, 0, image.Length);
 
                     System.Drawing.Image newimage = System.Drawing.Image.FromStream(imageStream);
@@ -297,9 +297,9 @@ namespace EvneVel.Background
                 }
                 else
                 {
-                    int iLength = JpData.Bytes.GetLength(0);
+                    int iLength = jpgData.Bytes.GetLength(0);
                     byte[] image = new byte[iLength];
-                    System.Array.Copy(JpData.Bytes, 0, image, 0, iLength);
+                    System.Array.Copy(jpgData.Bytes, 0, image, 0, iLength);
                     MemoryStream imageStream = new MemoryStream(image, 0, image.Length);
 
                     System.Drawing.Image bitImage = System.Drawing.Image.FromStream(imageStream);

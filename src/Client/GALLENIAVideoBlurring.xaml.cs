@@ -447,42 +447,42 @@ namespace EvneVel.Client
                     () =>
                     {
                         int fileIndex = 0;
-                        foreach (DataRow uploadedFile in _dtFileNames.Rows)
+                        foreach (DataRow fileRow in _dtFileNames.Rows)
                         {
                             string nameprefix = "blurred";
-                            string filenames = string.Format("{0}{1:D4}.jpg", nameprefix, fileIndex);
+                            string blurredFileName = string.Format("{0}{1:D4}.jpg", nameprefix, fileIndex);
 
-                            string yCoordinateString = uploadedFile["Y"].ToString();
+                            string yCoordinateString = fileRow["Y"].ToString();
                             if (!string.IsNullOrWhiteSpace(yCoordinateString))
                             {
-                                double widthRatio = (double)uploadedFile["WidthRatio"];
-                                double heightRatio = (double)uploadedFile["HeightRatio"];
+                                double widthRatio = (double)fileRow["WidthRatio"];
+                                double heightRatio = (double)fileRow["HeightRatio"];
 
-                                int boxWidth = (int)Math.Round((double)uploadedFile["RectangleWidth"] * widthRatio);
-                                int boxheight = (int)Math.Round((double)uploadedFile["RectangleHeight"] * heightRatio);
-                                double originalY = (double)uploadedFile["Y"];
-                                double originalX = (double)uploadedFile["X"];
-                                int boxY = (int)Math.Round(originalY * heightRatio - boxheight / 2);
+                                int boxWidth = (int)Math.Round((double)fileRow["RectangleWidth"] * widthRatio);
+                                int boxHeight = (int)Math.Round((double)fileRow["RectangleHeight"] * heightRatio);
+                                double originalY = (double)fileRow["Y"];
+                                double originalX = (double)fileRow["X"];
+                                int boxY = (int)Math.Round(originalY * heightRatio - boxHeight / 2);
                                 int boxX = (int)Math.Round(originalX * widthRatio - boxWidth / 2);
 
                                 if (blurBackground)
                                 {
-                                    Util.ApplyGaussianBlurWithMask(ExportResult.ImagesPath + @"\" + uploadedFile["FileName"]?.ToString(), _blurredImagesFolderPath + filenames, boxWidth, boxheight, boxX, boxY, _blurSigma);
+                                    Util.ApplyGaussianBlurWithMask(ExportResult.ImagesPath + @"\" + fileRow["FileName"]?.ToString(), _blurredImagesFolderPath + blurredFileName, boxWidth, boxHeight, boxX, boxY, _blurSigma);
                                 }
                                 else
                                 {
-                                    Util.ApplyGaussianBlurToBoundingBox(ExportResult.ImagesPath + @"\" + uploadedFile["FileName"]?.ToString(), _blurredImagesFolderPath + filenames, boxWidth, boxheight, boxX, boxY, _blurSigma);
+                                    Util.ApplyGaussianBlurToBoundingBox(ExportResult.ImagesPath + @"\" + fileRow["FileName"]?.ToString(), _blurredImagesFolderPath + blurredFileName, boxWidth, boxHeight, boxX, boxY, _blurSigma);
                                 }
                             }
                             else
                             {
                                 if (blurBackground)
                                 {
-                                    Util.ApplyGaussianBlur(ExportResult.ImagesPath + @"\" + uploadedFile["FileName"]?.ToString(), _blurredImagesFolderPath + filenames, _blurSigma);
+                                    Util.ApplyGaussianBlur(ExportResult.ImagesPath + @"\" + fileRow["FileName"]?.ToString(), _blurredImagesFolderPath + blurredFileName, _blurSigma);
                                 }
                                 else
                                 {
-                                    Util.ApplyNoBlur(ExportResult.ImagesPath + @"\" + uploadedFile["FileName"]?.ToString(), _blurredImagesFolderPath + filenames);
+                                    Util.ApplyNoBlur(ExportResult.ImagesPath + @"\" + fileRow["FileName"]?.ToString(), _blurredImagesFolderPath + blurredFileName);
                                 }
                                 
                             }
@@ -541,7 +541,7 @@ namespace EvneVel.Client
 
                     System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(image);
                     float factor = 0.04f;
-                    float dynamic = Math.Min(image.Width, image.Height) * factor;
+                    float adjustableFontSize = Math.Min(image.Width, image.Height) * factor;
 
                     System.Drawing.Color watermarkColor = System.Drawing.Color.White;
 
@@ -554,13 +554,13 @@ namespace EvneVel.Client
                     stringFormat.Alignment = System.Drawing.StringAlignment.Center;
                     stringFormat.LineAlignment = System.Drawing.StringAlignment.Center;
 
-                    System.Drawing.Font drawFont = new System.Drawing.Font("Arial", dynamic, System.Drawing.GraphicsUnit.Pixel);
+                    System.Drawing.Font drawFont = new System.Drawing.Font("Arial", adjustableFontSize, System.Drawing.GraphicsUnit.Pixel);
                     graphics.DrawString("Example Vision Video Blurring Plugin", drawFont, new System.Drawing.SolidBrush(watermarkColor), new System.Drawing.Point(xPosition, yPosition), stringFormat);
 
-                    yPosition += (int)dynamic + 10;
+                    yPosition += (int)adjustableFontSize + 10;
                     graphics.DrawString("For License Information Please Contact", drawFont, new System.Drawing.SolidBrush(watermarkColor), new System.Drawing.Point(xPosition, yPosition), stringFormat);
 
-                    yPosition += (int)dynamic + 10;
+                    yPosition += (int)adjustableFontSize + 10;
                     graphics.DrawString("info@examplevision.example", drawFont, new System.Drawing.SolidBrush(watermarkColor), new System.Drawing.Point(xPosition, yPosition), stringFormat);
 
                     image.Save(fileName);
