@@ -275,10 +275,8 @@ namespace EvneVel.Background
 
         private string getExportFileName(string cameraName, string start)
         {
-            string exportFileName = cameraName.Trim()
+            return cameraName.Trim()
                 .Replace('<', '-').Replace('>', '-').Replace(':', '-').Replace('|', '-').Replace('?', '-').Replace('*', '-').Replace('\\','-').Replace('/','-') + " - " + start;
-
-            return exportFileName;
         }
 
         private static void SaveImage(JPEGData jpgData, string savePath, string fileName, bool isLicensed)

@@ -31,9 +31,7 @@ namespace EvneVel.Client
         /// <returns></returns>
         public override SidePanelWpfUserControl GenerateWpfUserControl()
         {
-            var instance = new EvneVelSidePanelWpfUserControl();
-
-            return instance;
+            return new EvneVelSidePanelWpfUserControl();
         }
 
         public override Guid Id => EvneVelDefinition.EvneVelSidePanel;

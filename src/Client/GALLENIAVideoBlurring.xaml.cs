@@ -233,7 +233,7 @@ namespace EvneVel.Client
             {
                 if (PictureCanvas.Children[i] is Rectangle && ((Rectangle)PictureCanvas.Children[i]).Name != "MouseRectangle")
                 {
-                    PictureCanvas.Children.Remove((Rectangle)PictureCanvas.Children[i]);
+                    PictureCanvas.Children.Remove(PictureCanvas.Children[i]);
                 }
             }
 
@@ -587,7 +587,7 @@ namespace EvneVel.Client
             {
                 if (PictureCanvas.Children[i] is Rectangle && ((Rectangle)PictureCanvas.Children[i]).Name != "MouseRectangle")
                 {
-                    PictureCanvas.Children.Remove((Rectangle)PictureCanvas.Children[i]);
+                    PictureCanvas.Children.Remove(PictureCanvas.Children[i]);
                 }
             }
 
@@ -631,7 +631,7 @@ namespace EvneVel.Client
                 {
                     if (PictureCanvas.Children[i] is Rectangle && ((Rectangle)PictureCanvas.Children[i]).Name != "MouseRectangle")
                     {
-                        PictureCanvas.Children.Remove((Rectangle)PictureCanvas.Children[i]);
+                        PictureCanvas.Children.Remove(PictureCanvas.Children[i]);
                     }
                 }
 
@@ -717,8 +717,7 @@ namespace EvneVel.Client
                 PictureCanvas.Height = imageSnapshot.ActualHeight + 4;
                 imageSnapshot.Width = imageSnapshot.ActualWidth;
                 imageSnapshot.Height = imageSnapshot.ActualHeight;
-                Thickness canvasMargin = new Thickness(10);
-                PictureCanvas.Margin = canvasMargin;
+                PictureCanvas.Margin = new Thickness(10);
                 _dtFileNames.Rows[_rowIndex]["WidthRatio"] = _imageWidth / imageSnapshot.ActualWidth;
                 _dtFileNames.Rows[_rowIndex]["HeightRatio"] = _imageHeight / imageSnapshot.ActualHeight;
             }

@@ -48,8 +48,7 @@ namespace EvneVel.Client
             {
                 if (!Directory.Exists(path + "\\" + folderName))
                 {
-                    string newpath = path + "\\" + folderName;
-                    System.IO.Directory.CreateDirectory(newpath);
+                    System.IO.Directory.CreateDirectory(path + "\\" + folderName);
                 }
             }
             catch (Exception ex)
